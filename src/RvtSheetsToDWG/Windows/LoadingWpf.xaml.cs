@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using Annotations;
+using JetBrains.Annotations;
 using QuateVik;
 
 namespace RvtSheetsToDWG.Windows

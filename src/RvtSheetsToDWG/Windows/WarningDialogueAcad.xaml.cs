@@ -2,7 +2,7 @@ using System.Windows;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Controls;
-using RvtSheetsToDWG.Annotations;
+using JetBrains.Annotations;
 
 namespace RvtSheetsToDWG.Windows {
     /// <summary>

@@ -1,0 +1,6 @@
+namespace QuateVik
+{
+    public class MNConstraint
+    {
+    }
+}
