@@ -47,6 +47,17 @@ namespace RvtSheetsToDWG.Tests
         }
 
         [Fact]
+        public void LayerInfoTakesTheNameAfterTheSecondDollar()
+        {
+            string Uniq(string name) => new LayerInfo(new LayerTableRecord { Name = name }).UniqLayerName;
+
+            Assert.Equal("A-WALL", Uniq("$0$A-WALL"));
+            Assert.Equal("Walls", Uniq("$$Walls"));
+            Assert.Equal("0Walls", Uniq("$0$0$Walls"));
+            Assert.Equal("", Uniq("Walls"));
+        }
+
+        [Fact]
         public void SetPaperSizePicksTheDevicesMediaOfThatSizeEitherWayRound()
         {
             Open("paper.dwg");
