@@ -41,7 +41,7 @@ namespace RvtSheetsToDWG.Tests
             Assert.Equal(new Point3d(130, 0, 0), Min("$0$A-WALL", "S2-DIM"));
             Assert.Equal(new[] { "$0$A-WALL", "0", "A-WALL", "S1-TEXT", "S2-DIM" }, LayerNames(doc.Database));
 
-            Point2d View(string layout) => Get<Viewport>(Get<Layout>(LayoutManager.Current.GetLayoutId(layout)).GetViewports()[0]).ViewCenter;
+            Point2d View(string layout) => Get<Viewport>(Get<Layout>(LayoutManager.Current.GetLayoutId(layout)).GetViewports().OfType<ObjectId>().Single()).ViewCenter;
             Assert.Equal(new Point2d(50, 20), View("S1"));
             Assert.Equal(new Point2d(170, 15), View("S2"));
         }

@@ -180,15 +180,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (source.IsNull || source.Database == this) return source;
             if (mapping.TryGetValue(source, out var mapped)) return mapped;
             var original = source.Target;
+            var layers = Get<LayerTable>(LayerTableId);
+            if (original is LayerTableRecord layer && layer.Name == "0")
+            {
+                mapping.Add(source, layers["0"]);
+                return layers["0"];
+            }
             var clone = original.Clone();
             if (clone is SymbolTableRecord record)
             {
-                var table = record is LayerTableRecord ? (SymbolTable)Get<LayerTable>(LayerTableId) : Get<BlockTable>(BlockTableId);
-                if (record.Name == "0" && table is LayerTable)
-                {
-                    mapping.Add(source, table["0"]);
-                    return table["0"];
-                }
+                var table = record is LayerTableRecord ? (SymbolTable)layers : Get<BlockTable>(BlockTableId);
                 for (var n = 0; table.Has(record.Name); n++) record.Name = $"${n}${((SymbolTableRecord)original).Name}";
             }
             Add(clone);
@@ -241,7 +242,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection() { _ids = new List<ObjectId>(); }
         public ObjectIdCollection(ObjectId[] ids) { _ids = ids.ToList(); }
         public int Count => _ids.Count;
-        public ObjectId this[int index] => _ids[index];
         public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
         public void Remove(ObjectId id) => _ids.Remove(id);
         public IEnumerator GetEnumerator() => _ids.GetEnumerator();
