@@ -44,6 +44,8 @@ namespace RvtSheetsToDWG.Tests
             Point2d View(string layout) => Get<Viewport>(Get<Layout>(LayoutManager.Current.GetLayoutId(layout)).GetViewports().OfType<ObjectId>().Single()).ViewCenter;
             Assert.Equal(new Point2d(50, 20), View("S1"));
             Assert.Equal(new Point2d(170, 15), View("S2"));
+            // The sheet files are released once imported.
+            File.Open(Path.Combine(Folder, "S1.dwg"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]

@@ -24,7 +24,7 @@ namespace RvtSheetsToDWG.Tests
 
             GetAllMText.GetMTextObj();
 
-            var texts = All<MText>(doc.Database).Select(t => t.Contents.TrimEnd()).OrderBy(c => c).ToArray();
+            var texts = All<MText>(doc.Database).Select(t => t.Contents).OrderBy(c => c).ToArray();
             Assert.Equal(new[] { "far away", "First line second line third line" }, texts);
         }
 
@@ -78,6 +78,7 @@ namespace RvtSheetsToDWG.Tests
 
             Assert.Equal(new[] { "file1", "File9", "file10" }, sorted);
             Assert.Equal(0, new OrdinalStringComparer().Compare("Sheet A", "sheeta"));
+            Assert.True(new OrdinalStringComparer().Compare("file", "file1") < 0);
         }
     }
 }

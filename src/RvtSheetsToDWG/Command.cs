@@ -114,12 +114,13 @@ namespace RvtSheetsToDWG
                 using (documentAcad.LockDocument())
                 {
                     var index = 0;
-                    // index counts imported files. The index == 0 test lets a single file enter,
-                    // since 0 + 1 < 1 is false. A failed import lowers index and breaks the
+                    var failed = -1;
+                    // index counts imported files. A failed import lowers index and breaks the
                     // foreach. The next pass skips files before index, so that file is tried
-                    // again. With three files and a failure on the second, index goes 1, 2, back
-                    // to 1, and the next pass starts at the second file.
-                    while (index == 0 || index + 1 < files.Count)
+                    // again once; if it fails again it is skipped. With three files and a
+                    // failure on the second, index goes 1, 2, back to 1, and the next pass
+                    // starts at the second file.
+                    while (index < files.Count)
                     {
                         foreach (var file in files)
                         {
@@ -144,8 +145,9 @@ namespace RvtSheetsToDWG
                             }
                             catch (Exception ex1)
                             {
-                                index--;
                                 documentAcad.Editor.WriteMessage($"Reload layout -> \"{System.IO.Path.GetFileName(file)}\" Drawing\n\n{ex1.Message}");
+                                if (failed == index) continue;
+                                failed = index--;
                                 break;
                             }
                         }
@@ -264,9 +266,7 @@ namespace RvtSheetsToDWG
                     {
                         var layerTableRecord = layerId.GetObjectAs<LayerTableRecord>(true);
                         var layerTableRecordName = layerTableRecord.Name;
-                        // Layer 0 can be neither renamed nor erased. Keeping it out of
-                        // othersLayers also stops the substring test below from matching every
-                        // name containing 0, such as "$0$0$Walls".
+                        // Layer 0 can be neither renamed nor erased.
                         if (layerTableRecordName == "0") continue;
                         // The current layer cannot be erased, so it stays in othersLayers along
                         // with locked layers.
@@ -296,19 +296,17 @@ namespace RvtSheetsToDWG
                                 () => progressWindow.TbProgress.Text = _quatevik,
                                 System.Windows.Threading.DispatcherPriority.Background);
                             var unionLayer = sameNameSortedLayers.Skip(1).Select(l => l.FullName).ToList();
-                            LayerInfo otherEntity = null;
+                            // An ordinary layer that already has the group's name takes the
+                            // group's entities, and the kept layer is then erased.
+                            var otherEntity = othersLayers.FirstOrDefault(info =>
+                                string.Equals(info.FullName, mainEntity.UniqLayerName, StringComparison.OrdinalIgnoreCase));
                             // Walks every block table record, both layouts and block definitions,
                             // so entities inside blocks are moved too.
                             foreach (var btrsId in blockTable)
                             {
                                 foreach (var entity in GetEntities(btrsId.GetObjectAs<BlockTableRecord>()))
                                 {
-                                    // This is a substring match. An entity on "$0$0$Walls" goes to
-                                    // an existing "Walls" layer rather than the group's kept
-                                    // layer. The test applies to entities on any layer, not just
-                                    // this group.
-                                    otherEntity = othersLayers.FirstOrDefault(info => entity.Layer.Contains(info.FullName));
-                                    if (otherEntity != null)
+                                    if (otherEntity != null && (entity.Layer == mainEntity.FullName || unionLayer.Contains(entity.Layer)))
                                     {
                                         entity.SetLayerId(otherEntity.Layer.Id, false);
                                     }
@@ -371,7 +369,7 @@ namespace RvtSheetsToDWG
                 {
                     var dictLayouts = transaction.GetObject(database.LayoutDictionaryId, OpenMode.ForRead) as DBDictionary;
                     var countLayout = dictLayouts.Count;
-                    // Counts the paper layouts handled and selects each one's width and height.
+                    // Counts the paper layouts handled.
                     var index = 0;
 
                     foreach (DBDictionaryEntry layout in dictLayouts)
@@ -410,8 +408,11 @@ namespace RvtSheetsToDWG
                                     //SET PAGE SIZE
                                     if (AutoRunCmd() && _sheetFiles.Count == _orientationList.Count && !_speedExport)
                                     {
-                                        new SetLayoutPaper().SetPaperSize(psv, _printerName, importLayout, _paperWidthList[index],
-                                            _paperHeightList[index], false);
+                                        // Each layout is named after its sheet file, which picks its width and height.
+                                        var sheet = _sheetFiles.Select(Path.GetFileNameWithoutExtension).ToList().IndexOf(importLayout.LayoutName);
+                                        if (sheet >= 0)
+                                            new SetLayoutPaper().SetPaperSize(psv, _printerName, importLayout, _paperWidthList[sheet],
+                                                _paperHeightList[sheet], false);
                                     }
 
                                     psv.SetPlotType(importLayout, Autodesk.AutoCAD.DatabaseServices.PlotType.Extents);
@@ -486,6 +487,7 @@ namespace RvtSheetsToDWG
                 if (entity is BlockReference blockReference)
                 {
                     blockReference.ExplodeToOwnerSpace();
+                    blockReference.Erase();
                 }
             }
         }
@@ -505,7 +507,8 @@ namespace RvtSheetsToDWG
                     if (entity is Viewport viewport)
                     {
                         var layer = transaction.GetObject(viewport.LayerId, OpenMode.ForWrite) as LayerTableRecord;
-                        if (layer != null) layer.IsFrozen = true;
+                        // The current layer cannot be frozen, so it is left thawed.
+                        if (layer != null && layer.Id != layer.Database.Clayer) layer.IsFrozen = true;
                     }
                 }
             }

@@ -36,6 +36,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             var exists = File.Exists(fileName);
             var database = new Database(!exists, true);
             if (exists) database.ReadDwgFile(fileName, FileShare.Read, true, string.Empty);
+            database.CloseInput(true);
             return MdiActiveDocument = new Document(database, fileName);
         }
     }

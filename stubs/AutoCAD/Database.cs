@@ -17,7 +17,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum DuplicateRecordCloning { Ignore, Replace, MangleName }
 
-    public sealed class Database
+    public sealed class Database : IDisposable
     {
         // Handles 1 to 3 are the block table, the layer table and the layout dictionary.
         internal readonly SortedDictionary<long, DBObject> Objects = new SortedDictionary<long, DBObject>();
@@ -67,14 +67,28 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return obj.ObjectId;
         }
 
-        public void CloseInput(bool closeFile) { }
+        // As in AutoCAD, a read drawing file stays open until CloseInput(true) or Dispose.
+        private FileStream _input;
+
+        public void CloseInput(bool closeFile)
+        {
+            if (closeFile) Dispose();
+        }
+
+        public void Dispose()
+        {
+            _input?.Dispose();
+            _input = null;
+        }
 
         public void ReadDwgFile(string fileName, FileShare fileSharing, bool allowCPConversion, string password)
         {
             DrawingFile file;
             try
             {
-                file = JsonConvert.DeserializeObject<DrawingFile>(File.ReadAllText(fileName), Settings(this));
+                _input = new FileStream(fileName, FileMode.Open, FileAccess.Read, fileSharing);
+                var text = new StreamReader(_input).ReadToEnd();
+                file = JsonConvert.DeserializeObject<DrawingFile>(text, Settings(this));
             }
             catch (System.Exception e) when (e is IOException || e is JsonException || e is UnauthorizedAccessException)
             {
@@ -226,7 +240,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Runtime.RXClass ObjectClass => new Runtime.RXClass("AcDb" + Target.GetType().Name);
 
         /// <summary>Opens the object without a transaction; the stand-in hands out the live object.</summary>
-        public DBObject Open(OpenMode mode, bool openErased = false) => Target ?? throw new Exception(ErrorStatus.NullObjectId);
+        public DBObject Open(OpenMode mode, bool openErased = false)
+        {
+            var target = Target ?? throw new Exception(ErrorStatus.NullObjectId);
+            if (mode == OpenMode.ForWrite) target.IsWriteEnabled = true;
+            return target;
+        }
 
         public bool Equals(ObjectId other) => Database == other.Database && Handle == other.Handle;
         public override bool Equals(object obj) => obj is ObjectId other && Equals(other);
@@ -279,12 +298,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class Transaction : IDisposable
     {
         private readonly Action _end;
+        private readonly List<DBObject> _opened = new List<DBObject>();
         internal Transaction(Action end) { _end = end; }
-        public DBObject GetObject(ObjectId id, OpenMode mode) => id.Open(mode);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => id.Open(mode, openErased);
+        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
+
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        {
+            var obj = id.Open(mode, openErased);
+            _opened.Add(obj);
+            return obj;
+        }
+
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
         public void Commit() { }
-        public void Dispose() => _end();
+
+        public void Dispose()
+        {
+            foreach (var obj in _opened) obj.Dispose();
+            _end();
+        }
     }
 
     public static class SymbolUtilityServices

@@ -25,10 +25,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased { get; private set; }
         public void Erase() => Erase(true);
         public void Erase(bool erasing) => IsErased = erasing;
-        public void UpgradeOpen() { }
+        /// <summary>Set by an open for write; reset when the object or its transaction is closed.</summary>
+        public bool IsWriteEnabled { get; internal set; }
 
-        /// <summary>Closes an object opened without a transaction; the stand-in keeps no open state.</summary>
-        public void Dispose() { }
+        public void UpgradeOpen()
+        {
+            if (IsWriteEnabled) throw new Exception(ErrorStatus.WasOpenForWrite);
+            IsWriteEnabled = true;
+        }
+
+        /// <summary>Closes an object opened without a transaction.</summary>
+        public void Dispose() => IsWriteEnabled = false;
 
         internal DBObject Clone()
         {

@@ -3,7 +3,7 @@ using System;
 
 namespace Autodesk.AutoCAD.Runtime
 {
-    public enum ErrorStatus { NullObjectId, InvalidInput, FilerError, InvalidPlotDevice }
+    public enum ErrorStatus { NullObjectId, InvalidInput, FilerError, InvalidPlotDevice, WasOpenForWrite }
 
     public class Exception : System.Exception
     {

@@ -183,7 +183,7 @@ namespace RvtSheetsToDWG.Commands
                     // Absorbed fragments are dropped from the list so later iterations do not use
                     // them again as main text.
                     mTexts = mTexts.Except(mTextsF).ToList();
-                    ReplaceTexts(mainText, mTextsF, transaction, btr);
+                    if (mTextsF.Any()) ReplaceTexts(mainText, mTextsF, transaction, btr);
                 }
 
                 // The loop ends only once a pass finds no neighbours, so every pass must erase
@@ -217,11 +217,11 @@ namespace RvtSheetsToDWG.Commands
 
             btr.AppendEntity(newMText);
             transaction.AddNewlyCreatedDBObject(newMText, true);
-            mainText.UpgradeOpen();
+            if (!mainText.IsWriteEnabled) mainText.UpgradeOpen();
             mainText.Erase();
             foreach (var mText in usedMTexts)
             {
-                mText.UpgradeOpen();
+                if (!mText.IsWriteEnabled) mText.UpgradeOpen();
                 mText.Erase();
             }
         }

@@ -66,10 +66,10 @@ namespace RvtSheetsToDWG.Commands
                                     var rasterDef =
                                         trans.GetObject(raster.ImageDefId, OpenMode.ForWrite) as RasterImageDef;
 
-                                    // The paste point is the image position shifted down and left
-                                    // by one full width and height.
-                                    var position = new Point3d(raster.Position.X - raster.Width,
-                                        raster.Position.Y - raster.Height, 0);
+                                    // The paste point is the image's upper-left corner, where the
+                                    // OLE frame's location sits.
+                                    var position = new Point3d(raster.Position.X,
+                                        raster.Position.Y + raster.Height, 0);
                                     // The file at the image's path is loaded and put on the
                                     // clipboard as the source for PASTECLIP.
                                     var image = (Bitmap)Image.FromFile(raster.Path);
@@ -78,6 +78,8 @@ namespace RvtSheetsToDWG.Commands
                                     // After awaiting the paste, the newest entity in the drawing
                                     // is taken to be the pasted object.
                                     await ed.CommandAsync("._pasteclip", position.X+","+ position.Y);
+                                    // The pasted copy no longer needs the bitmap or its file.
+                                    image.Dispose();
                                     var ole = Utils.EntLast();
                                     if (ole != ObjectId.Null)
                                     {
@@ -95,16 +97,16 @@ namespace RvtSheetsToDWG.Commands
                                     }
                                 }
                             }
-                            catch (Autodesk.AutoCAD.Runtime.Exception e)
+                            catch (System.Exception e)
                             {
                                 MessageBox.Show(e.ToString());
                             }
                     }
 
-                    // Images are erased once per path and definitions once per source file, after
-                    // every layout has been processed.
-                    foreach (var rasterImage in rasterImages.DistinctBy(im=> im.Path)) rasterImage.Erase();
-                    foreach (var rasterImageDef in rasterImageDefs.DistinctBy(def=>def.SourceFileName))
+                    // Images and definitions are erased once each, after every layout has been
+                    // processed.
+                    foreach (var rasterImage in rasterImages) rasterImage.Erase();
+                    foreach (var rasterImageDef in rasterImageDefs.Distinct())
                     {
                         rasterImageDef.Erase();
                     }

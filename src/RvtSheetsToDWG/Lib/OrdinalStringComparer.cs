@@ -39,7 +39,7 @@ namespace RvtSheetsToDWG.Lib {
                         ? xd - yd
                         : xs[index].Length - ys[index].Length; //Prefer strings with leading zeroes                    
             }
-            return compareResult;
+            return compareResult == 0 && xs.Length < ys.Length ? -1 : compareResult; //x is incomplete
         }
     }
 

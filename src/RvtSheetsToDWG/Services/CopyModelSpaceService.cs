@@ -36,9 +36,9 @@ namespace RvtSheetsToDWG.Services {
                         foreach (ObjectId importId in importObjectIds) {
                             using (var raster = importId.TryOpenAs<RasterImage>(false, true))
                                 if (raster != null) {
-                                    var rasterDef = raster.ImageDefId.TryOpenAs<RasterImageDef>(false, true);
-                                    if (rasterDef != null && !imageFileNames.ContainsKey(rasterDef.SourceFileName))
-                                        imageFileNames.Add(rasterDef.SourceFileName, rasterDef.ActiveFileName);
+                                    using (var rasterDef = raster.ImageDefId.TryOpenAs<RasterImageDef>(false, true))
+                                        if (rasterDef != null && !imageFileNames.ContainsKey(rasterDef.SourceFileName))
+                                            imageFileNames.Add(rasterDef.SourceFileName, rasterDef.ActiveFileName);
                                 }
                         }
 

@@ -21,11 +21,12 @@ namespace RvtSheetsToDWG.Services {
         /// first paper layout with the same displacement.
         /// </summary>
         public void ImportSheets(string dwgFile, ref Point2d maxP) {
-            // Creates an empty database with no document, which ReadDwgFile then fills.
-            var db = new Database(false, true);
-            db.CloseInput(true);
+            // Creates an empty database with no document, which ReadDwgFile then fills. It is
+            // disposed when the sheet has been copied.
+            using var db = new Database(false, true);
             // FileShare.ReadWrite lets the file be read while another process has it open.
             db.ReadDwgFile(dwgFile, FileShare.ReadWrite, true, string.Empty);
+            db.CloseInput(true);
 
             _copyModelSpaceService.Copy(db, ref maxP, out var move, out var isEmptyModelSpace);
 
