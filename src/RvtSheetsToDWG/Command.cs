@@ -369,8 +369,6 @@ namespace RvtSheetsToDWG
                 {
                     var dictLayouts = transaction.GetObject(database.LayoutDictionaryId, OpenMode.ForRead) as DBDictionary;
                     var countLayout = dictLayouts.Count;
-                    // Counts the paper layouts handled.
-                    var index = 0;
 
                     foreach (DBDictionaryEntry layout in dictLayouts)
                     {
@@ -392,8 +390,8 @@ namespace RvtSheetsToDWG
                                 {
                                     if (importLayout.LayoutName == "Layout1" || importLayout.LayoutName == "Layout2")
                                     {
-                                        // Because of continue, a deleted layout is neither made
-                                        // current nor counted in index.
+                                        // Because of continue, a deleted layout is not made
+                                        // current.
                                         Autodesk.AutoCAD.DatabaseServices.LayoutManager.Current.DeleteLayout(importLayout.LayoutName);
                                         countLayout--;
                                         continue;
@@ -428,8 +426,6 @@ namespace RvtSheetsToDWG
                                     // viewport's layer hides everything on that layer in every
                                     // layout.
                                     FreezeVp(transaction, btrs, importLayout);
-
-                                    index += 1;
                                 }
 
                                 // Making each layout current lets ZoomExtents act on it. The last
