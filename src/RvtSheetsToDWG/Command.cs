@@ -537,7 +537,7 @@ namespace RvtSheetsToDWG
         /// Schema of the job file. Newtonsoft matches JSON properties to these field names, and
         /// missing ones stay false or null.
         /// </summary>
-        class GarvoRio
+        class AutoAcadCmd
         {
             public bool ChangeColorEntity;
             public bool HiddenViewport;
@@ -566,7 +566,7 @@ namespace RvtSheetsToDWG
             if (AutoRunCmd())
             {
                 // Only the flags are set, so the lists and printer name are written as null.
-                var cmd = new GarvoRio()
+                var cmd = new AutoAcadCmd()
                 {
                     ChangeColorEntity = false,
                     HiddenViewport = false,
@@ -592,8 +592,7 @@ namespace RvtSheetsToDWG
             {
                 var pathFile = Path.Combine(directory.FullName, jsonFile);
                 var json = File.ReadAllText(pathFile);
-                var cmdObj = new GarvoRio();
-                cmdObj = JsonConvert.DeserializeObject<GarvoRio>(json);
+                var cmdObj = JsonConvert.DeserializeObject<AutoAcadCmd>(json);
                 _runAcadSilent = cmdObj.RunAcadSilent;
                 _runAcadVisible = cmdObj.RunAcadVisible;
 
