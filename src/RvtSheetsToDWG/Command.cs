@@ -36,7 +36,7 @@ namespace RvtSheetsToDWG
 
         #region **PROGRESS BAR**
 
-        private string _quatevik = "QuateVik";
+        private string _progressText = "QuateVik";
         private readonly List<string> _layoutNames = new List<string>();
         private readonly List<string> TotalError = new List<string>();
 
@@ -127,15 +127,15 @@ namespace RvtSheetsToDWG
                             if (files.IndexOf(file) < index) continue;
                             index++;
 
-                            _quatevik = System.IO.Path.GetFileNameWithoutExtension(file);
-                            _layoutNames.Add(_quatevik);
+                            _progressText = System.IO.Path.GetFileNameWithoutExtension(file);
+                            _layoutNames.Add(_progressText);
 
                             // Invoking at Background priority on the window's own thread lets
                             // pending dispatcher work run first, so the window can repaint while
                             // this loop holds the thread.
                             progressWindow.ProgressBar.Dispatcher.Invoke(() => progressWindow.ProgressBar.Value = index,
                                 System.Windows.Threading.DispatcherPriority.Background);
-                            progressWindow.TbProgress.Text = $@"{_quatevik} -> {index}/{files.Count}";
+                            progressWindow.TbProgress.Text = $@"{_progressText} -> {index}/{files.Count}";
 
                             try
                             {
@@ -291,9 +291,9 @@ namespace RvtSheetsToDWG
                         {
                             var sameNameSortedLayers = sameName.OrderBy(l => l.FullName).ToList();
                             var mainEntity = sameNameSortedLayers[0];
-                            _quatevik = "MERGE LAYER..." + mainEntity.UniqLayerName;
+                            _progressText = "MERGE LAYER..." + mainEntity.UniqLayerName;
                             progressWindow.Dispatcher.Invoke(
-                                () => progressWindow.TbProgress.Text = _quatevik,
+                                () => progressWindow.TbProgress.Text = _progressText,
                                 System.Windows.Threading.DispatcherPriority.Background);
                             var unionLayer = sameNameSortedLayers.Skip(1).Select(l => l.FullName).ToList();
                             // An ordinary layer that already has the group's name takes the
