@@ -257,7 +257,7 @@ namespace RvtSheetsToDWG
             var sameLayers = new List<LayerInfo>();
             var othersLayers = new List<LayerInfo>();
 
-            using (var transation = database.TransactionManager.StartTransaction())
+            using (var transaction = database.TransactionManager.StartTransaction())
             {
                 using (var blockTable = database.BlockTableId.GetObjectAs<BlockTable>())
                 using (var layerTable = database.LayerTableId.OpenAs<LayerTable>())
@@ -290,31 +290,31 @@ namespace RvtSheetsToDWG
                         foreach (var sameName in sameLayers.GroupBy(l => l.UniqLayerName))
                         {
                             var sameNameSortedLayers = sameName.OrderBy(l => l.FullName).ToList();
-                            var mainEntity = sameNameSortedLayers[0];
-                            _progressText = "MERGE LAYER..." + mainEntity.UniqLayerName;
+                            var mainLayer = sameNameSortedLayers[0];
+                            _progressText = "MERGE LAYER..." + mainLayer.UniqLayerName;
                             progressWindow.Dispatcher.Invoke(
                                 () => progressWindow.TbProgress.Text = _progressText,
                                 System.Windows.Threading.DispatcherPriority.Background);
-                            var unionLayer = sameNameSortedLayers.Skip(1).Select(l => l.FullName).ToList();
+                            var unionLayers = sameNameSortedLayers.Skip(1).Select(l => l.FullName).ToList();
                             // An ordinary layer that already has the group's name takes the
                             // group's entities, and the kept layer is then erased.
-                            var otherEntity = othersLayers.FirstOrDefault(info =>
-                                string.Equals(info.FullName, mainEntity.UniqLayerName, StringComparison.OrdinalIgnoreCase));
+                            var otherLayer = othersLayers.FirstOrDefault(info =>
+                                string.Equals(info.FullName, mainLayer.UniqLayerName, StringComparison.OrdinalIgnoreCase));
                             // Walks every block table record, both layouts and block definitions,
                             // so entities inside blocks are moved too.
-                            foreach (var btrsId in blockTable)
+                            foreach (var btrId in blockTable)
                             {
-                                foreach (var entity in GetEntities(btrsId.GetObjectAs<BlockTableRecord>()))
+                                foreach (var entity in GetEntities(btrId.GetObjectAs<BlockTableRecord>()))
                                 {
-                                    if (otherEntity != null && (entity.Layer == mainEntity.FullName || unionLayer.Contains(entity.Layer)))
+                                    if (otherLayer != null && (entity.Layer == mainLayer.FullName || unionLayers.Contains(entity.Layer)))
                                     {
-                                        entity.SetLayerId(otherEntity.Layer.Id, false);
+                                        entity.SetLayerId(otherLayer.Layer.Id, false);
                                     }
                                     else
                                     {
-                                        if (unionLayer.Contains(entity.Layer))
+                                        if (unionLayers.Contains(entity.Layer))
                                         {
-                                            entity.SetLayerId(mainEntity.Layer.Id, false);
+                                            entity.SetLayerId(mainLayer.Layer.Id, false);
                                         }
                                     }
                                 }
@@ -326,13 +326,13 @@ namespace RvtSheetsToDWG
                                 layerInfo.Layer.Erase(true);
                             }
 
-                            if (otherEntity == null)
+                            if (otherLayer == null)
                             {
-                                mainEntity.Layer.Name = mainEntity.UniqLayerName;
+                                mainLayer.Layer.Name = mainLayer.UniqLayerName;
                             }
                             else
                             {
-                                mainEntity.Layer.Erase(true);
+                                mainLayer.Layer.Erase(true);
                             }
                         }
                     }
@@ -344,7 +344,7 @@ namespace RvtSheetsToDWG
                     }
                 }
 
-                transation.Commit();
+                transaction.Commit();
             }
         }
 
@@ -379,11 +379,11 @@ namespace RvtSheetsToDWG
                             var importLayout = layoutObject as Layout;
                             if (importLayout != null)
                             {
-                                var maxLentgh = "REGENERATING LAYOUT".Length;
+                                var maxLength = "REGENERATING LAYOUT".Length;
                                 var importName = importLayout.LayoutName;
                                 // The status shows at most 19 characters of the name, the length
                                 // of "REGENERATING LAYOUT".
-                                if (importLayout.LayoutName.Length > maxLentgh) importName = importName.Substring(0, maxLentgh);
+                                if (importLayout.LayoutName.Length > maxLength) importName = importName.Substring(0, maxLength);
                                 progressWindow.Dispatcher.Invoke(() => progressWindow.TbProgress.Text = $@"REGENERATING LAYOUT -> {importName}...",
                                     System.Windows.Threading.DispatcherPriority.Background);
                                 if (AutoRunCmd())
@@ -400,7 +400,7 @@ namespace RvtSheetsToDWG
 
                                 if (!importLayout.ModelType)
                                 {
-                                    var btrs = transaction.GetObject(importLayout.BlockTableRecordId, OpenMode.ForRead) as BlockTableRecord;
+                                    var btr = transaction.GetObject(importLayout.BlockTableRecordId, OpenMode.ForRead) as BlockTableRecord;
                                     var psv = Autodesk.AutoCAD.DatabaseServices.PlotSettingsValidator.Current;
 
                                     //SET PAGE SIZE
@@ -420,12 +420,12 @@ namespace RvtSheetsToDWG
                                     psv.SetZoomToPaperOnUpdate(importLayout, true);
                                     psv.RefreshLists(importLayout);
 
-                                    ExplodeBtr(database, transaction, btrs);
+                                    ExplodeBtr(database, transaction, btr);
 
                                     // Layers are shared by the whole drawing, so freezing a
                                     // viewport's layer hides everything on that layer in every
                                     // layout.
-                                    FreezeVp(transaction, btrs, importLayout);
+                                    FreezeVp(transaction, btr, importLayout);
                                 }
 
                                 // Making each layout current lets ZoomExtents act on it. The last
@@ -475,9 +475,9 @@ namespace RvtSheetsToDWG
                 TotalError.Add(ex.ToString());
             }
         }
-        void ExplodeBtr(Database database, Transaction transaction, BlockTableRecord btrs)
+        void ExplodeBtr(Database database, Transaction transaction, BlockTableRecord btr)
         {
-            foreach (var objectId in btrs)
+            foreach (var objectId in btr)
             {
                 var entity = transaction.GetObject(objectId, OpenMode.ForWrite);
                 if (entity is BlockReference blockReference)
@@ -488,7 +488,7 @@ namespace RvtSheetsToDWG
             }
         }
 
-        void FreezeVp(Transaction transaction, BlockTableRecord btrs, Layout importLayout)
+        void FreezeVp(Transaction transaction, BlockTableRecord btr, Layout importLayout)
         {
             if (_hiddenViewport)
             {
@@ -497,7 +497,7 @@ namespace RvtSheetsToDWG
                 {
                     return;
                 }
-                foreach (var objectId in btrs)
+                foreach (var objectId in btr)
                 {
                     var entity = transaction.GetObject(objectId, OpenMode.ForWrite);
                     if (entity is Viewport viewport)
