@@ -62,13 +62,13 @@ namespace RvtSheetsToDWG.Tests
         }
 
         [Fact]
-        public void BrownOpenDwgReturnsThePickedFilesAndThrowsOnCancel()
+        public void BrowseOpenDwgReturnsThePickedFilesAndThrowsOnCancel()
         {
             Input("A-101.dwg", "A-102.dwg", "");
-            Assert.Equal(new[] { "A-101.dwg", "A-102.dwg" }, new BrownFiles().BrownOpenDwg());
+            Assert.Equal(new[] { "A-101.dwg", "A-102.dwg" }, new BrowseFiles().BrowseOpenDwg());
 
             Input("");
-            Assert.Throws<OperationCanceledException>(() => new BrownFiles().BrownOpenDwg());
+            Assert.Throws<OperationCanceledException>(() => new BrowseFiles().BrowseOpenDwg());
         }
 
         [Fact]

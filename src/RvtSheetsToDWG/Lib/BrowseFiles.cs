@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.Windows;
 
 namespace RvtSheetsToDWG.Lib
 {
-    public class BrownFiles
+    public class BrowseFiles
     {
 
         /// <summary>
@@ -11,7 +11,7 @@ namespace RvtSheetsToDWG.Lib
         /// </summary>
         /// <returns> Возвращает плагину массив строк`string[]` с файлами + расширение.
         /// Чтобы достался нужный файл, в циклы foreach или for для обхода этого массива нужно вставлять путь и имя к файлу </returns>
-        public string[] BrownOpenDwg()
+        public string[] BrowseOpenDwg()
         {
             var openFileDialog = new OpenFileDialog(
                 "Select DWG files",
