@@ -56,8 +56,7 @@ namespace RvtSheetsToDWG.Commands
             var db = acDoc.Database;
             var ed = acDoc.Editor;
 
-            var acDocument = Application.DocumentManager.MdiActiveDocument;
-            using (acDocument.LockDocument())
+            using (acDoc.LockDocument())
             {
                 using (Transaction transaction = db.TransactionManager.StartTransaction())
                 {
@@ -90,8 +89,7 @@ namespace RvtSheetsToDWG.Commands
             var db = acDoc.Database;
             var ed = acDoc.Editor;
 
-            var acDocument = Application.DocumentManager.MdiActiveDocument;
-            using (acDocument.LockDocument())
+            using (acDoc.LockDocument())
             {
                 using (var transaction = db.TransactionManager.StartTransaction())
                 {
@@ -158,7 +156,7 @@ namespace RvtSheetsToDWG.Commands
                     // Line spacing over text height scales the vertical tolerance, so wider
                     // spacing still counts as the same paragraph.
                     var ki = mainText.LineSpaceDistance / mainText.TextHeight;
-                    //Критερий для объединения по вертикали
+                    //Критерий для объединения по вертикали
                     var lineIndent = top * ki;
                     //Критерий для объединения по горизонтали
                     var colIndent =

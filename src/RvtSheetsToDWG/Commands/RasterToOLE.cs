@@ -58,8 +58,7 @@ namespace RvtSheetsToDWG.Commands
                                 // and cast.
                                 if (imageId.ObjectClass.Name == imagetype)
                                 {
-                                    var obj = trans.GetObject(imageId, OpenMode.ForWrite);
-                                    var raster = obj as RasterImage;
+                                    var raster = trans.GetObject(imageId, OpenMode.ForWrite) as RasterImage;
                                     _imageWidths.Add(raster.Width);
                                     _imageHeights.Add(raster.Height);
                                     // Get the image definition
@@ -72,7 +71,7 @@ namespace RvtSheetsToDWG.Commands
                                         raster.Position.Y + raster.Height, 0);
                                     // The file at the image's path is loaded and put on the
                                     // clipboard as the source for PASTECLIP.
-                                    var image = (Bitmap)Image.FromFile(raster.Path);
+                                    var image = Image.FromFile(raster.Path);
                                     Clipboard.SetImage(image);
 
                                     // After awaiting the paste, the newest entity in the drawing

@@ -13,7 +13,6 @@ namespace RvtSheetsToDWG.Commands
            var loadingWpf = new LoadingWpf();
            loadingWpf.GuideText.Text = $"Convert raster images to OLE";
            Application.ShowModelessWindow(Application.MainWindow.Handle, loadingWpf);
-           string cmd = "BindRaster";
            // BindRaster is async void, so this call comes back at its first await and the window
            // can close before the conversion ends.
            new RasterToOLE().BindRaster();

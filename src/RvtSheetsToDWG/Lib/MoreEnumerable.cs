@@ -7,7 +7,7 @@ namespace RvtSheetsToDWG.Lib {
         /// A null comparer means HashSet uses the default equality comparer for TKey.
         /// </summary>
         public static IEnumerable<TSource> DistinctBy<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector) {
-            return DistinctBy(source, keySelector, (IEqualityComparer<TKey>)null);
+            return DistinctBy(source, keySelector, null);
         }
 
         /// <summary>

@@ -66,7 +66,6 @@ namespace RvtSheetsToDWG.Services {
                 importDb.TileMode = true;
             }
 
-            move = new Vector3d(maxP.X, maxP.Y, 0);
             // Places the lower-left corner of the imported extents at maxP.
             move = new Vector3d(maxP.X, maxP.Y, 0) - importDb.Extmin.AsVector();
             var importWidth = importDb.Extmax.X - importDb.Extmin.X;
